@@ -16,7 +16,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         private readonly ChangedEntityInfoContainer _changedEntityInfos;
 
         /// <param name="namesOfSavedEntitySets">Die Namen der Pocos, deren EntitySets gesichert wurden.</param>
-        public UnitOfWorkSavedEventArgs(IEnumerable<string> namesOfSavedEntitySets, ChangedEntityInfoContainer changedEntityInfos)
+        public UnitOfWorkSavedEventArgs(IEnumerable<string> namesOfSavedEntitySets, ChangedEntityInfoContainer changedEntityInfos = null)
         {
             NamesOfSavedEntitySets = new List<string>(namesOfSavedEntitySets);
             _changedEntityInfos = changedEntityInfos ?? new ChangedEntityInfoContainer();

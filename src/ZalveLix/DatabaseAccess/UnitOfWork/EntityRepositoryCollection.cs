@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using Rendazo.Utils.Interfaces;
 using Rendazo.MeinGeld.DatabaseAccess.UnitOfWorkInterfaces;
 
