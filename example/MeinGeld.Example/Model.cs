@@ -7,6 +7,7 @@ using System.Data.Entity.Infrastructure;
 using System.IO;
 using System.Linq;
 using Rendazo.MeinGeld.DatabaseAccess.UnitOfWork;
+using Rendazo.MeinGeld.DatabaseAccess.UnitOfWorkInterfaces;
 using SqlCeStandIn;
 
 namespace MeinGeld.Example
@@ -19,13 +20,37 @@ public class Konto : PocoBase
 
     /// <summary>the Buchungen of this Konto in its unit of work</summary>
     public IEnumerable<Buchung> Buchungen => DependendSet<Buchung>(b => b.KontoId == Id);
+
+    /// <summary>what the last save did with this Konto</summary>
+    [NotMapped]
+    public EntityState? LastSavedState { get; private set; }
+
+    public override void BeforeSave()
+    {
+        Name = Name.Trim();
+    }
+
+    public override void AfterSave(IStateInfo stateInfo)
+    {
+        LastSavedState = stateInfo.State;
+    }
 }
 
 public class Buchung : PocoBase
 {
     public int KontoId { get; set; }
 
-    public Konto Konto { get; set; } = null!;
+    private Konto _konto = null!;
+
+    /// <summary>the Konto; setting it sets KontoId too, since ids are given before the save</summary>
+    public Konto Konto
+    {
+        get => _konto;
+        set {
+            _konto = value;
+            KontoId = value?.Id ?? KontoId;
+        }
+    }
 
     public string? Text { get; set; }
 

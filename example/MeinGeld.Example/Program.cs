@@ -35,6 +35,17 @@ internal static class Program
             foreach (Konto konto in konten.GetAll()) {
                 Console.WriteLine($"Konto {konto.Id} {konto.Name}: {konto.Buchungen.Count()} Buchungen, Saldo {konto.Buchungen.Sum(b => b.Betrag)}");
             }
+
+            var depot = unitOfWork.CreateObject<Konto>();
+            depot.Name = "Depot";
+            konten.Add(depot);
+            var kauf = unitOfWork.CreateObject<Buchung>();
+            kauf.Konto = depot;
+            kauf.Text = "Kauf";
+            kauf.Betrag = -100m;
+            Console.WriteLine($"Saved {unitOfWork.Save()} entities: Konto {depot.Id}, Buchung {kauf.Id} with rowversion {kauf.RowVersion}");
+            var directSql = (IDirectSql)unitOfWork;
+            Console.WriteLine($"{directSql.ExecuteStoreQuery<int>("SELECT COUNT(*) FROM Buchung").OfType<int>().Single()} Buchungen in the database");
         }
     }
 }

@@ -198,13 +198,13 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     }
                 }
 
-                if (objectSetChangedType == ObjectSetChangedTypes.DetectedChanges)
+                if (objectSetChangedType == ObjectSetChangedTypes.Saved)
                 {
                     (s.Entity as T)?.DropSavedState();
                 }
             }
 
-            if (objectSetChangedType == ObjectSetChangedTypes.DetectedChanges)
+            if (objectSetChangedType == ObjectSetChangedTypes.Saved)
             {
                 Data.CheckSort();
             }
@@ -426,7 +426,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         public void RemoveAt(int index)
         {
             CheckAndUpdateData();
-            var toDelete = _objectSet.ElementAt(index);
+            var toDelete = Data.GetData().ElementAt(index);
             Delete(toDelete);
         }
 

@@ -350,6 +350,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
 
         public void DetectChanges()
         {
+            _context.DetectChanges();
         }
 
         public bool Changed()
