@@ -166,7 +166,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     continue;
                 }
 
-                if (objectSetChangedType == ObjectSetChangedTypes.UpdateAfterSaveChanges)
+                if (objectSetChangedType == ObjectSetChangedTypes.Cancelling)
                 {
                     if (s.State == EntityState.Deleted)
                     {
@@ -188,7 +188,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     }
                 }
 
-                if (objectSetChangedType == ObjectSetChangedTypes.CancelEdit)
+                if (objectSetChangedType == ObjectSetChangedTypes.Cancelled)
                 {
                     if (s.Entity is T cancelledPoco)
                     {
