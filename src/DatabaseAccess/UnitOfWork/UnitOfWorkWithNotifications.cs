@@ -88,8 +88,8 @@ internal class UnitOfWorkWithNotifications : UnitOfWork, IUnitOfWorkSaved, IUnit
                     UpdateChangedEntriesAndInformRepositories(args);
                 } else {
                     _dispatcher.BeginInvoke(
-                                            new Action(() => UpdateChangedEntriesAndInformRepositories(args)),
-                                            DispatcherPriority.Background);
+                                            DispatcherPriority.Background,
+                                            new Action(() => UpdateChangedEntriesAndInformRepositories(args)));
                 }
 
                 break;

@@ -137,7 +137,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             }
             else
             {
-                if (objectSetChangedType == ObjectSetChangedTypes.DetectedChanges)
+                if (objectSetChangedType == ObjectSetChangedTypes.InformAlways)
                 {
                     Data.SetUpdateRequired(keysOfDeletedEntities);
                 }
