@@ -65,6 +65,21 @@ public class EditTests : IDisposable
     }
 
     [Fact]
+    public void CancelEdit_BringsBackAnEntityChangedAndDeletedAfterAttachWithItsSavedValues()
+    {
+        Konto bargeld = _konten.GetById(3);
+        _konten.Detach(bargeld);
+        _konten.Attach(bargeld);
+        bargeld.Name = "Kasse";
+        _konten.Delete(bargeld);
+
+        _unitOfWork.CancelEdit();
+
+        Assert.Same(bargeld, _konten.GetById(3));
+        Assert.Equal("Bargeld", bargeld.Name);
+    }
+
+    [Fact]
     public void CancelEdit_OfOneType_LeavesTheOtherTypesChanges()
     {
         var (depot, giro, _, kauf) = EditKonten();

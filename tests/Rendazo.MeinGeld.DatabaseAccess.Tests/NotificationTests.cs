@@ -95,6 +95,24 @@ public class NotificationTests : IDisposable
     }
 
     [Fact]
+    public void ThreadPool_AfterTheOwnSaveOfB_TakesTheNewerValues()
+    {
+        IUnitOfWork b = B(NotificationMethod.InformRepositoriesWithThreadPool);
+        var konten = b.GetRepository<Konto>();
+        konten.ObjectSetChanged += Changed;
+        Konto giro = konten.GetById(1);
+        konten.Detach(giro);
+        konten.Attach(giro);
+        giro.Name = "Giro B";
+        b.Save();
+
+        SaveInA();
+
+        Assert.True(_informed.Wait(10000));
+        Assert.Equal("Giro", konten.GetById(1).Name);
+    }
+
+    [Fact]
     public void BackgroundPriority_OnTheThreadOfB_InformsAtOnce()
     {
         var konten = B(NotificationMethod.InformRepositoriesWithBackgroundPriority).GetRepository<Konto>();
