@@ -6,8 +6,7 @@ namespace Rendazo.Utils.Classes
 public enum RendazoLogLevel
 {
     NONE,
-    ERROR,
-    DEBUG
+    ERROR
 }
 
 /// <summary>
