@@ -42,6 +42,17 @@ public class NotificationTests : IDisposable
     private IUnitOfWork B(NotificationMethod notificationMethod) => _db.Provider.GetUnitOfWork("B", notificationMethod)!;
 
     /// <summary>
+    /// B's Konto repository, listened to and read once.
+    /// </summary>
+    private IEntityRepository<Konto> ReadKontenInB(NotificationMethod notificationMethod)
+    {
+        var konten = B(notificationMethod).GetRepository<Konto>();
+        konten.ObjectSetChanged += Changed;
+        Assert.Equal(3, konten.Count());
+        return konten;
+    }
+
+    /// <summary>
     /// A adds Depot, renames Giro and deletes Bargeld, and saves.
     /// </summary>
     private void SaveInA()
@@ -58,9 +69,7 @@ public class NotificationTests : IDisposable
     [Fact]
     public void ThreadPool_MakesTheRepositoriesOfBReadAgain()
     {
-        var konten = B(NotificationMethod.InformRepositoriesWithThreadPool).GetRepository<Konto>();
-        konten.ObjectSetChanged += Changed;
-        Assert.Equal(3, konten.Count());
+        var konten = ReadKontenInB(NotificationMethod.InformRepositoriesWithThreadPool);
 
         SaveInA();
 
@@ -115,9 +124,7 @@ public class NotificationTests : IDisposable
     [Fact]
     public void BackgroundPriority_OnTheThreadOfB_InformsAtOnce()
     {
-        var konten = B(NotificationMethod.InformRepositoriesWithBackgroundPriority).GetRepository<Konto>();
-        konten.ObjectSetChanged += Changed;
-        Assert.Equal(3, konten.Count());
+        var konten = ReadKontenInB(NotificationMethod.InformRepositoriesWithBackgroundPriority);
 
         SaveInA();
 
@@ -158,10 +165,8 @@ public class NotificationTests : IDisposable
     [Fact]
     public void RecordEntityChanges_ListsTheSavedTypesUntilCleared()
     {
-        var b = (IUnitOfWorkNotificationList)B(NotificationMethod.RecordEntityChangesAndWaitForInformRepositoriesCall);
-        var konten = ((IUnitOfWork)b).GetRepository<Konto>();
-        konten.ObjectSetChanged += Changed;
-        Assert.Equal(3, konten.Count());
+        var konten = ReadKontenInB(NotificationMethod.RecordEntityChangesAndWaitForInformRepositoriesCall);
+        var b = (IUnitOfWorkNotificationList)konten.UnitOfWork;
 
         SaveInA();
 
@@ -175,9 +180,7 @@ public class NotificationTests : IDisposable
     [Fact]
     public void NoNotification_LeavesBAlone()
     {
-        var konten = B(NotificationMethod.NoNotification).GetRepository<Konto>();
-        konten.ObjectSetChanged += Changed;
-        Assert.Equal(3, konten.Count());
+        var konten = ReadKontenInB(NotificationMethod.NoNotification);
 
         SaveInA();
 
@@ -214,9 +217,7 @@ public class NotificationTests : IDisposable
     {
         int saves = 0;
         _db.Provider.DataSaved += () => saves++;
-        var konten = B(NotificationMethod.InformRepositoriesWithBackgroundPriority).GetRepository<Konto>();
-        konten.ObjectSetChanged += Changed;
-        Assert.Equal(3, konten.Count());
+        var konten = ReadKontenInB(NotificationMethod.InformRepositoriesWithBackgroundPriority);
         SaveInA();
         var buchungen = _a.GetRepository<Buchung>();
         buchungen.Delete(buchungen.GetById(3));
