@@ -140,10 +140,13 @@ public class NotificationTests : IDisposable
         var frame = new DispatcherFrame();
         var ready = new ManualResetEventSlim();
         string? nameAfterInform = null;
+        Thread? conflictThread = null;
         var thread = new Thread(() => {
-            konten = B(NotificationMethod.InformRepositoriesWithBackgroundPriority).GetRepository<Konto>();
+            IUnitOfWork b = B(NotificationMethod.InformRepositoriesWithBackgroundPriority);
+            konten = b.GetRepository<Konto>();
             konten.ObjectSetChanged += Changed;
-            konten.Count();
+            konten.GetById(1).Name = "Mein Giro";
+            b.ConflictsOnSave += (sender, e) => conflictThread = Thread.CurrentThread;
             dispatcher = Dispatcher.CurrentDispatcher;
             ready.Set();
             Dispatcher.PushFrame(frame);
@@ -160,6 +163,23 @@ public class NotificationTests : IDisposable
         }));
         Assert.True(thread.Join(10000));
         Assert.Equal("Giro", nameAfterInform);
+        Assert.Same(thread, conflictThread);
+    }
+
+    [Fact]
+    public void BackgroundPriority_ShowsTheNewEntityOfAWhileBHoldsANewerOne()
+    {
+        var konten = ReadKontenInB(NotificationMethod.InformRepositoriesWithBackgroundPriority);
+        var depot = _a.CreateObject<Konto>();
+        depot.Name = "Depot";
+        _a.GetRepository<Konto>().Add(depot);
+        var kasse = konten.CreateObject();
+        kasse.Name = "Kasse";
+        konten.Add(kasse);
+
+        _a.Save();
+
+        Assert.Contains(depot.Id, konten.Select(k => k.Id));
     }
 
     [Fact]
@@ -210,6 +230,20 @@ public class NotificationTests : IDisposable
         Assert.Empty(_events);
         Assert.Equal("Mein Giro", konten.GetById(1).Name);
         Assert.Equal(3, konten.Count());
+    }
+
+    [Fact]
+    public void ConflictsOnSave_TellsBOfAnEntityThatBDeleted()
+    {
+        IUnitOfWork b = B(NotificationMethod.NoNotification);
+        var konten = b.GetRepository<Konto>();
+        konten.Delete(konten.GetById(1));
+        var conflicts = new List<ConflictsOnSaveEventArgs>();
+        b.ConflictsOnSave += (sender, e) => conflicts.Add(e);
+
+        SaveInA();
+
+        Assert.Single(conflicts);
     }
 
     [Fact]

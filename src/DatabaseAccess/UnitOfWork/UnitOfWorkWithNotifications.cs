@@ -70,6 +70,16 @@ internal class UnitOfWorkWithNotifications : UnitOfWork, IUnitOfWorkSaved, IUnit
 
     public void OtherUnitOfWorkSaved(string nameOfOtherUnitOfWork, UnitOfWorkSavedEventArgs args)
     {
+        // the object state of this unit of work belongs to its own thread: read it there, unless it is disposed by then
+        if (!_dispatcher.CheckAccess()) {
+            _dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => {
+                if (!Disposed) {
+                    OtherUnitOfWorkSaved(nameOfOtherUnitOfWork, args);
+                }
+            }));
+            return;
+        }
+
         // ReSharper disable once PossibleMultipleEnumeration
         if (GetKeysOfConflictingEntities(nameOfOtherUnitOfWork, args).ToList().Any()) {
             HandleEntityConflicts(nameOfOtherUnitOfWork, args, out bool suppressRepositoryInformation);
@@ -135,8 +145,8 @@ internal class UnitOfWorkWithNotifications : UnitOfWork, IUnitOfWorkSaved, IUnit
         foreach (EntityKey key in changedEntitiesKeysFromOtherUnitOfWork) {
             ObjectStateEntry? entry = GetObjectStateEntryByKey(key);
             if (entry != null) {
-                // an entry already marked as modified counts as changed without comparing its values
-                if (entry.State == EntityState.Modified) {
+                // an entry already marked as modified or deleted counts as changed without comparing its values
+                if (entry.State == EntityState.Modified || entry.State == EntityState.Deleted) {
                     objectStateEntries.Add(entry);
                 } else {
                     // check if the current values are different than the original value from the database

@@ -199,6 +199,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             updateEntry.ResetDependendSets();
             updateEntry.AfterLoadFromDb();
 
+            idxData++;
             idxUpdate++;
             updateEntry = GetEntry(updatedData, idxUpdate);
           }
