@@ -122,9 +122,15 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                             }
                         }
 
-                        res += this.ObjectContext.SaveChanges(saveOptions);
+                        try
+                        {
+                            res += this.ObjectContext.SaveChanges(saveOptions);
+                        }
+                        finally
+                        {
+                            this.SetIdentityOff(tableName);
+                        }
 
-                        this.SetIdentityOff(tableName);
                         this.SetMaxIdentity(tableName);
                     }
                 }
@@ -253,6 +259,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         private void CheckConstraintsToDrop(IEnumerable<ObjectStateEntry> stateEntries)
         {
             this.DroppedConstraints = new List<ForeignKeyDefExt>();
+            this._countInsertTables = 0;
             // jede Tabelle: Constraints finden
             // Schwierigkeit: Bei Inserts.
             // Bei transient-fähigen Graphs ist für die Navigation Property im Update eine ForeignKey-Referenz notwendig, die Insert aber noch nicht durchgeführt ist.

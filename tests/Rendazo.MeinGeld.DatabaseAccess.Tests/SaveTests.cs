@@ -8,6 +8,7 @@ using System.Linq;
 using MeinGeld.Example;
 using Rendazo.MeinGeld.DatabaseAccess.RepositoryInterfaces;
 using Rendazo.MeinGeld.DatabaseAccess.UnitOfWorkInterfaces;
+using SqlCeStandIn;
 using Xunit;
 
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
@@ -207,6 +208,14 @@ public class SaveTests : IDisposable
         using (var reader = sql.ExecuteSqlReader("SELECT COUNT(*) FROM Buchung")) {
             Assert.True(reader.Read());
             Assert.Equal(3, reader.GetInt32(0));
+        }
+
+        var id = CeFactory.Instance.CreateParameter();
+        id.ParameterName = "@id";
+        id.Value = 2;
+        using (var reader = sql.ExecuteSqlReader("SELECT Name FROM Konto WHERE Id = @id", id)) {
+            Assert.True(reader.Read());
+            Assert.Equal("Sparbuch", reader.GetString(0));
         }
 
         Assert.Equal("Girokonto", giro.Name);

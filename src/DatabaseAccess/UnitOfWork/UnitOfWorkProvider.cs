@@ -117,6 +117,7 @@ public class UnitOfWorkProvider : IUnitOfWorkProvider, IDisposable, IPocoKeySupp
                 } catch (Exception ex) {
                     DefaultLogging.LogExceptionMessage("GetUnitOfWork: Exception bei InitForeignKeys - " + name);
                     DefaultLogging.Log(ex);
+                    unitOfWork.Dispose();
                     throw;
                 }
 

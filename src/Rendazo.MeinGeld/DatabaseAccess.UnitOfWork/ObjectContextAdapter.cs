@@ -90,6 +90,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
 
                 var cmd = sqlConn.CreateCommand();
                 cmd.CommandText = commandText;
+                cmd.Parameters.AddRange(parameter);
 
                 var reader = cmd.ExecuteReader();
                 return reader;
@@ -401,7 +402,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             if (objectEntry != null)
             {
                 var fullName = objectEntry.EntitySet.ElementType.FullName;
-                if (objectEntry.State != EntityState.Detached || objectEntry.State != EntityState.Unchanged)
+                if (objectEntry.State != EntityState.Detached && objectEntry.State != EntityState.Unchanged)
                 {
                     CancelEntityModifications(objectEntry);
                     return fullName;

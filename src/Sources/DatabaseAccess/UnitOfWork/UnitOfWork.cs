@@ -1020,7 +1020,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             internal List<int> PrimaryKeysOfdeletedEntities { get; }
             internal bool InvokedByOtherUnitOfWork { get; }
             internal RendazoSortedList<ObjectSetChangedTypes> ChangedTypes { get; }
-            internal object StateInfos { get; }
+            internal object StateInfos { get; set; }
 
             public DisableEventInfo(IEntityRepository repository, bool invokedByOtherUnitOfWork
                 , object stateInfos)
@@ -1047,6 +1047,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 {
                     info = new DisableEventInfo(repository, invokedByOtherUnitOfWork, stateInfos);
                     _list.Add(info);
+                }
+                else if (info.StateInfos is IStateInfos earlierStateInfos && stateInfos is IStateInfos laterStateInfos)
+                {
+                    info.StateInfos = new StateInfos(earlierStateInfos.Infos.Concat(laterStateInfos.Infos));
                 }
                 if (primaryKeysOfDeletedEntities != null)
                 {
