@@ -222,7 +222,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
 
         #endregion
 
-        #region IQueryener
+        #region IQueryable
 
         public IQueryable<T> AsQueryable()
         {

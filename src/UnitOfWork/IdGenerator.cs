@@ -38,9 +38,9 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         /// </summary>
         /// <param name="unitOfWork">Aktueller unitOfWork</param>
         /// <param name="tableName">Tabelle für die die nächste ID ermittelt werden soll</param>
-        /// <param name="nameOfPrimaryCoulmn">Name der Primärspalte</param>
+        /// <param name="nameOfPrimaryColumn">Name der Primärspalte</param>
         /// <returns>Neue ID</returns>
-        public int GetNextId(IUnitOfWork unitOfWork, string tableName, string nameOfPrimaryCoulmn)
+        public int GetNextId(IUnitOfWork unitOfWork, string tableName, string nameOfPrimaryColumn)
         {
             if (!CurrentIds.TryGetValue(tableName, out var currentIdInfo))
             {
@@ -72,9 +72,9 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 }
 
                 var tableName = entity.UnitOfWork.GetRepositoryByEntityType(entity.GetType()).TableName;
-                var nameOfPrimaryCoulmn = entity.UnitOfWork.PocoKeySupport.ModelSetInfos.GetNameOfPrimaryColumn(tableName);
+                var nameOfPrimaryColumn = entity.UnitOfWork.PocoKeySupport.ModelSetInfos.GetNameOfPrimaryColumn(tableName);
 
-                return GetNextId(entity.UnitOfWork, tableName, nameOfPrimaryCoulmn);
+                return GetNextId(entity.UnitOfWork, tableName, nameOfPrimaryColumn);
             }
         }
 

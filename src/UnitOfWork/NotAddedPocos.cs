@@ -178,15 +178,15 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         /// </summary>
         private RendazoSortedList<NotAddedPoco> CreateList(IList<NotAddedPoco> entries = null)
         {
-            var newBC = new RendazoSortedList<NotAddedPoco>(Duplicates.DenyDuplicates, NotAddedPocoComparer);
+            var newList = new RendazoSortedList<NotAddedPoco>(Duplicates.DenyDuplicates, NotAddedPocoComparer);
 
             if (entries != null)
             {
 
-                newBC.Load(entries, false, false, entries.Count);
+                newList.Load(entries, false, false, entries.Count);
             }
 
-            return newBC;
+            return newList;
         }
 
         /// <summary>

@@ -60,14 +60,14 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             return _repositories.Values.GetEnumerator();
         }
 
-        public IEntityRepository GetRepositorybyEntityName(string changedEntititySetName)
+        public IEntityRepository GetRepositorybyEntityName(string changedEntitySetName)
         {
             if (_repositories == null)
                 return null;
 
             foreach (IEntityRepository repo in _repositories.Values)
             {
-                if (string.Compare(repo.TypeName, changedEntititySetName, StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(repo.TypeName, changedEntitySetName, StringComparison.OrdinalIgnoreCase) == 0)
                     return repo;
             }
             return null;

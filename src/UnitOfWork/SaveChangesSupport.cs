@@ -97,20 +97,20 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 }
                 // Jede Tabelle mit Inserts ist als Block zu behandeln
                 {
-                    foreach (var grInfo1 in this.SavedStateInfos.Infos.GroupBy(se => se.Entity?.GetType()))
+                    foreach (var typeGroup in this.SavedStateInfos.Infos.GroupBy(se => se.Entity?.GetType()))
                     {
-                        if (grInfo1.All(gr => gr.State != EntityState.Added))
+                        if (typeGroup.All(gr => gr.State != EntityState.Added))
                         {
                             continue;
                         }
 
-                        IEntityRepository rep = this.UnitOfWork.GetRepositoryByEntityType(grInfo1.Key);
+                        IEntityRepository rep = this.UnitOfWork.GetRepositoryByEntityType(typeGroup.Key);
                         string tableName = rep.TableName;
                         this.SetIdentityOn(tableName);
 
                         string entitySetName = rep.EntitySetName;
 
-                        var grInfo = grInfo1.GroupBy(se => se.State);
+                        var grInfo = typeGroup.GroupBy(se => se.State);
                         foreach (var grState in grInfo)
                         {
                             if (grState.Key == EntityState.Added)
@@ -264,11 +264,11 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             // Schwierigkeit: Bei Inserts.
             // Bei transient-fähigen Graphs ist für die Navigation Property im Update eine ForeignKey-Referenz notwendig, die Insert aber noch nicht durchgeführt ist.
             {
-                var grInfos1 = stateEntries.GroupBy(se => se.Entity?.GetType());
-                foreach (var grInfo1 in grInfos1)
+                var typeGroups = stateEntries.GroupBy(se => se.Entity?.GetType());
+                foreach (var typeGroup in typeGroups)
                 {
-                    string tableName = this.UnitOfWork.GetRepositoryByEntityType(grInfo1.Key).TableName;
-                    var grInfo = grInfo1.GroupBy(se => se.State);
+                    string tableName = this.UnitOfWork.GetRepositoryByEntityType(typeGroup.Key).TableName;
+                    var grInfo = typeGroup.GroupBy(se => se.State);
                     foreach (var grState in grInfo)
                     {
                         if (grState.Key == EntityState.Added)
@@ -382,10 +382,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 return;
             }
 
-            var grInfos1 = this.SavedStateInfos.Infos.Where(i => i.State != EntityState.Deleted).GroupBy(i => i.Entity!.GetType());
-            foreach (var grInfo1 in grInfos1)
+            var typeGroups = this.SavedStateInfos.Infos.Where(i => i.State != EntityState.Deleted).GroupBy(i => i.Entity!.GetType());
+            foreach (var typeGroup in typeGroups)
             {
-                List<IStateInfo> grInfo = grInfo1.ToList();
+                List<IStateInfo> grInfo = typeGroup.ToList();
                 string tableName = grInfo.First().Entity!.TableName;
                 string nameOfPrimaryColumn = this.UnitOfWork.PocoKeySupport.ModelSetInfos.GetNameOfPrimaryColumn(tableName);
                 if (!string.IsNullOrEmpty(nameOfPrimaryColumn))
@@ -403,10 +403,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     foreach (IStateInfo info in grInfo)
                     {
                         key.PKey = info.Entity!.GetId();
-                        int iDx = alteredRows.IndexOf(key);
-                        if (iDx >= 0)
+                        int idx = alteredRows.IndexOf(key);
+                        if (idx >= 0)
                         {
-                            RowVersionInfo sqlVal = alteredRows[iDx];
+                            RowVersionInfo sqlVal = alteredRows[idx];
                             info.Entity.UpdateRowVersion(sqlVal.RowVersionLong);
                         }
                     }
@@ -583,10 +583,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
 
                             sb.AppendLine();
 
-                            string info1 = info.Entity.ExceptionInfo;
-                            if (!string.IsNullOrEmpty(info1))
+                            string exceptionInfo = info.Entity.ExceptionInfo;
+                            if (!string.IsNullOrEmpty(exceptionInfo))
                             {
-                                sb.AppendLine(this.GetIndent(level) + "Info: \"" + info1 + "\"");
+                                sb.AppendLine(this.GetIndent(level) + "Info: \"" + exceptionInfo + "\"");
                             }
 
                             if (info.State != EntityState.Deleted)
@@ -601,10 +601,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                                         ForeignKeyDefExt? fkDef = this.UnitOfWork.PocoKeySupport.ForeignKeyDefs.ForeignKeys
                                             .FirstOrDefault(fk => fk.KeyDef.ConstraintTableName == typeGroup.Key && fk.KeyDef.ColumnName == linked.IdName);
                                         string linkedTo = fkDef == null ? "n/a" : fkDef.KeyDef.UniqueConstraintTableName;
-                                        string info2 = linkedTo + "; " +
+                                        string linkedInfo = linkedTo + "; " +
                                                        linked.IdName + "=" + linked.Id.ToString() + "; " +
                                                        "NavProp " + (linked.Entity is null ? ErrorMarker + " null" : "ok");
-                                        sb.AppendLine(this.GetIndent(level) + "LinkedTo " + info2);
+                                        sb.AppendLine(this.GetIndent(level) + "LinkedTo " + linkedInfo);
                                     }
 
                                     level--;

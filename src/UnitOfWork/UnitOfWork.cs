@@ -791,10 +791,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             {
                 if (repository != null)
                 {
-                    IEnumerable<int> primaryKeysOfdeletedEntities = null;
+                    IEnumerable<int> primaryKeysOfDeletedEntities = null;
                     if (changedEntityInfos != null)
                     {
-                        primaryKeysOfdeletedEntities = changedEntityInfos.EntityInfosOfChangedEntities
+                        primaryKeysOfDeletedEntities = changedEntityInfos.EntityInfosOfChangedEntities
                             .ToList()
                             .Where(info => info.Key.EntitySetName == repository.EntitySetName)
                             .ToList()
@@ -805,11 +805,11 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     if (SaveEventDisabled
                         && objectSetChangedType == ObjectSetChangedTypes.Saved)
                     {
-                        RememberContextChanged(repository, objectSetChangedType, invokedByOtherUnitOfWork, primaryKeysOfdeletedEntities);
+                        RememberContextChanged(repository, objectSetChangedType, invokedByOtherUnitOfWork, primaryKeysOfDeletedEntities);
                     }
                     else
                     {
-                        repository.ContextChanged(objectSetChangedType, invokedByOtherUnitOfWork, primaryKeysOfdeletedEntities, invokedByOtherUnitOfWork
+                        repository.ContextChanged(objectSetChangedType, invokedByOtherUnitOfWork, primaryKeysOfDeletedEntities, invokedByOtherUnitOfWork
                             , GetStateInfos(repository));
                         repositoriesToChange.Add(repository);
                     }
@@ -917,10 +917,10 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     case LogInfoTyp.Dispose:
                         if (Name == DefaultUnitOfWorkName)
                         {
-                            var info2 = string.Format(CultureInfo.CurrentCulture, "{2}Dispose UnitOfWork \"{0}\"; {1}{2}{3}",
+                            var disposeInfo = string.Format(CultureInfo.CurrentCulture, "{2}Dispose UnitOfWork \"{0}\"; {1}{2}{3}",
                                 key, DateTime.Now.ToString("s", CultureInfo.CurrentCulture)
                                 , Environment.NewLine, Utils.Classes.Utils.GetStackAsString(25, 1).Trim());
-                            additionalErrorInfo.Infos[key] += info2;
+                            additionalErrorInfo.Infos[key] += disposeInfo;
                         }
                         else
                         {
@@ -949,7 +949,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         }
         #endregion
 
-        #region IUnitOfWor
+        #region IUnitOfWork
         public void EntityDeleted(IPocoBase entity)
         {
             if (entity.IsNew)
@@ -1003,21 +1003,21 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         }
 
         private void RememberContextChanged(IEntityRepository repository, ObjectSetChangedTypes objectSetChangedType, 
-            bool invokedByOtherUnitOfWork, IEnumerable<int> primaryKeysOfdeletedEntities)
+            bool invokedByOtherUnitOfWork, IEnumerable<int> primaryKeysOfDeletedEntities)
         {
             if (_disableEventInfos == null)
             {
                 _disableEventInfos = new DisableEventInfos();
             }
             _disableEventInfos.AddEventInfo(repository, objectSetChangedType
-                                            , primaryKeysOfdeletedEntities, invokedByOtherUnitOfWork
+                                            , primaryKeysOfDeletedEntities, invokedByOtherUnitOfWork
                                             , GetStateInfos(repository));
         }
 
         internal class DisableEventInfo
         {
             internal IEntityRepository Repository { get; }
-            internal List<int> PrimaryKeysOfdeletedEntities { get; }
+            internal List<int> PrimaryKeysOfDeletedEntities { get; }
             internal bool InvokedByOtherUnitOfWork { get; }
             internal RendazoSortedList<ObjectSetChangedTypes> ChangedTypes { get; }
             internal object StateInfos { get; set; }
@@ -1028,7 +1028,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 Repository = repository;
                 InvokedByOtherUnitOfWork = invokedByOtherUnitOfWork;
                 StateInfos = stateInfos;
-                PrimaryKeysOfdeletedEntities = new List<int>();
+                PrimaryKeysOfDeletedEntities = new List<int>();
                 ChangedTypes = new RendazoSortedList<ObjectSetChangedTypes>(Duplicates.DoNotAdd);
             }
         }
@@ -1054,7 +1054,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 }
                 if (primaryKeysOfDeletedEntities != null)
                 {
-                    info.PrimaryKeysOfdeletedEntities.AddRange(primaryKeysOfDeletedEntities);
+                    info.PrimaryKeysOfDeletedEntities.AddRange(primaryKeysOfDeletedEntities);
                 }
                 info.ChangedTypes.Add(type);
             }
@@ -1072,7 +1072,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     {
                         disableEventInfo.Repository.ContextChanged(ObjectSetChangedTypes.Saved
                             , disableEventInfo.InvokedByOtherUnitOfWork, 
-                            disableEventInfo.PrimaryKeysOfdeletedEntities, false, disableEventInfo.StateInfos);
+                            disableEventInfo.PrimaryKeysOfDeletedEntities, false, disableEventInfo.StateInfos);
                     }
                     else
                     {
@@ -1080,7 +1080,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                         {
                             disableEventInfo.Repository.ContextChanged(
                                 objectSetChangedType, disableEventInfo.InvokedByOtherUnitOfWork, 
-                                disableEventInfo.PrimaryKeysOfdeletedEntities, false, disableEventInfo.StateInfos);
+                                disableEventInfo.PrimaryKeysOfDeletedEntities, false, disableEventInfo.StateInfos);
                         }
                     }
                 }

@@ -145,7 +145,7 @@ public class UnitOfWorkProvider : IUnitOfWorkProvider, IDisposable, IPocoKeySupp
                 return unitOfWork;
             }
             finally {
-                _UnregisterGetUnitOfWorkCall(name);
+                UnregisterGetUnitOfWorkCall(name);
             }
         }
     }
@@ -166,7 +166,7 @@ public class UnitOfWorkProvider : IUnitOfWorkProvider, IDisposable, IPocoKeySupp
         }
     }
 
-    private void _UnregisterGetUnitOfWorkCall(string name)
+    private void UnregisterGetUnitOfWorkCall(string name)
     {
         _watchGetUnitOfWorkCalls.Unregister(name);
     }
@@ -203,8 +203,8 @@ public class UnitOfWorkProvider : IUnitOfWorkProvider, IDisposable, IPocoKeySupp
             IUnitOfWorkSaved? unitOfWorkSaved = unitOfWork as IUnitOfWorkSaved;
             foreach (KeyValuePair<string, UnitOfWorkInfo> kvp in UnitOfWorkContainer) {
                 if (unitOfWork != kvp.Value.UnitOfWork) {
-                    if (kvp.Value.UnitOfWork is IUnitOfWorkSaved unitOfWorkSaved2) {
-                        unitOfWorkSaved2.OtherUnitOfWorkSaved(unitOfWorkSaved == null ? "" : unitOfWorkSaved.Name, args);
+                    if (kvp.Value.UnitOfWork is IUnitOfWorkSaved otherUnitOfWork) {
+                        otherUnitOfWork.OtherUnitOfWorkSaved(unitOfWorkSaved == null ? "" : unitOfWorkSaved.Name, args);
                     }
                 }
             }

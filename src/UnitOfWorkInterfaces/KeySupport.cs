@@ -16,7 +16,7 @@ public interface IPocoKeySupport
 
 public interface IIdGenerator
 {
-    int GetNextId(IUnitOfWork unitOfWork, string tableName, string nameOfPrimaryCoulmn);
+    int GetNextId(IUnitOfWork unitOfWork, string tableName, string nameOfPrimaryColumn);
 
     int GetNextId(IPocoBase entity);
 
