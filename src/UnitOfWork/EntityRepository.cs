@@ -537,7 +537,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     return ReadDataFromDbDirect().ToList();
                 }
 
-                return _objectSet.ToList().Select(i => (T)i).ToList();
+                return _objectSet.ToList();
             }
             finally
             {

@@ -234,49 +234,40 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
     #region dynamic Linq
     public IEnumerable<T> Where(Expression<Func<T, bool>> expression)
     {
-      var query = Data.AsQueryable().Where(expression);
-      return query;
+      return Data.AsQueryable().Where(expression);
     }
     internal IEnumerable<T> Where(string where)
     {
-      var query = Data.AsQueryable().Where(where);
-      return query;
+      return Data.AsQueryable().Where(where);
     }
     public T Single(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().Single(where);
-      return query;
+      return Data.AsQueryable().Single(where);
     }
     public T First()
     {
-      var query = Data.AsQueryable().First();
-      return query;
+      return Data.AsQueryable().First();
     }
     public T First(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().First(where);
-      return query;
+      return Data.AsQueryable().First(where);
     }
     public T FirstOrDefault()
     {
-      var query = Data.AsQueryable().FirstOrDefault();
-      return query;
+      return Data.AsQueryable().FirstOrDefault();
     }
     public T FirstOrDefault(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().FirstOrDefault(where);
-      return query;
+      return Data.AsQueryable().FirstOrDefault(where);
     }
 
     public IEnumerable<TResult> Select<TResult>(Expression<Func<T, TResult>> selector)
     {
-      var query = Data.AsQueryable().Select(selector);
-      return query;
+      return Data.AsQueryable().Select(selector);
     }
     public IQueryable<T> Distinct(IEqualityComparer<T> comparer)
     {
-      var query = Data.AsQueryable().Distinct(comparer);
-      return query;
+      return Data.AsQueryable().Distinct(comparer);
     }
     public int Count()
     {
@@ -284,18 +275,15 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
     }
     public int Count(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().Count(where);
-      return query;
+      return Data.AsQueryable().Count(where);
     }
     public bool All(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().All(where);
-      return query;
+      return Data.AsQueryable().All(where);
     }
     public bool Any(Expression<Func<T, bool>> where)
     {
-      var query = Data.AsQueryable().Any(where);
-      return query;
+      return Data.AsQueryable().Any(where);
     }
     #endregion
 

@@ -92,8 +92,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 cmd.CommandText = commandText;
                 cmd.Parameters.AddRange(parameter);
 
-                var reader = cmd.ExecuteReader();
-                return reader;
+                return cmd.ExecuteReader();
             }
 
             return null;

@@ -311,7 +311,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                         }
                         catch (Exception e)
                         {
-                            DefaultLogging.LogExceptionMessage("****Exception aufgetreten in SaveChangesSupport: poco.BeforeSave()");
+                            DefaultLogging.LogExceptionMessage(GeneralMarker + "Exception aufgetreten in SaveChangesSupport: poco.BeforeSave()");
                             DefaultLogging.Log(e);
                         }
                         finally
@@ -367,7 +367,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                 }
                 catch (Exception e)
                 {
-                    DefaultLogging.LogExceptionMessage("****Exception aufgetreten in SaveChangesSupport: poco.AfterSave()");
+                    DefaultLogging.LogExceptionMessage(GeneralMarker + "Exception aufgetreten in SaveChangesSupport: poco.AfterSave()");
                     DefaultLogging.Log(e);
                 }
             }
@@ -443,7 +443,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
                     strNullReference = nameof(foreignKeys);
                 }
 
-                DefaultLogging.LogExceptionMessage("****Exception aufgetreten in SaveChangesSupport: AddToDroppedConstraints(" + tableName +
+                DefaultLogging.LogExceptionMessage(GeneralMarker + "Exception aufgetreten in SaveChangesSupport: AddToDroppedConstraints(" + tableName +
                                                    "); Null: " + strNullReference);
                 throw;
             }
@@ -508,11 +508,11 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
         {
             if (ex == null)
             {
-                DefaultLogging.LogExceptionMessage("****Logging in SaveChangesSupport: " + comment);
+                DefaultLogging.LogExceptionMessage(GeneralMarker + "Logging in SaveChangesSupport: " + comment);
             }
             else
             {
-                DefaultLogging.LogExceptionMessage("****Exception aufgetreten in SaveChangesSupport: " + comment);
+                DefaultLogging.LogExceptionMessage(GeneralMarker + "Exception aufgetreten in SaveChangesSupport: " + comment);
                 DefaultLogging.Log(ex);
             }
 
@@ -526,7 +526,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             {
                 int level = 0;
                 sb.AppendLine();
-                sb.AppendLine("**** Exception-Info-Start ****");
+                sb.AppendLine(GeneralMarker + " Exception-Info-Start " + GeneralMarker);
                 sb.AppendLine();
                 sb.AppendLine("UnitOfWork: " + this.UnitOfWork.Name + "; Hashcode " + this.UnitOfWork.GetHashCode().ToString() + "; Disposed " +
                               this.UnitOfWork.Disposed.ToString());
@@ -627,7 +627,7 @@ namespace Rendazo.MeinGeld.DatabaseAccess.UnitOfWork
             }
             finally
             {
-                sb.AppendLine("**** Exception-Info-Ende ****");
+                sb.AppendLine(GeneralMarker + " Exception-Info-Ende " + GeneralMarker);
                 sb.AppendLine();
                 DefaultLogging.LogExceptionMessage(sb.ToString());
             }

@@ -29,7 +29,7 @@ public class UnitOfWorkProvider : IUnitOfWorkProvider, IDisposable, IPocoKeySupp
 
     public UnitOfWorkProvider([NotNull] Func<ObjectContext> objectContextCreator)
     {
-        NameOfDefaultUnitOfWork = "DefaultUnitOfWork";
+        NameOfDefaultUnitOfWork = UnitOfWork.DefaultUnitOfWorkName;
         UnitOfWorkContainer = new Dictionary<string, UnitOfWorkInfo>();
 
         _watchGetUnitOfWorkCalls = new WatchGetUnitOfWorkCalls();
