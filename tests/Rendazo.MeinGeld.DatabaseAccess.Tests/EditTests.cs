@@ -9,7 +9,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Jobs 6, 7, 11, 12 and 13: cancel, change detection, attach and detach, active entities, dispose.
+/// Cancel, change detection, attach and detach, active entities, dispose.
 /// </summary>
 public class EditTests : IDisposable
 {

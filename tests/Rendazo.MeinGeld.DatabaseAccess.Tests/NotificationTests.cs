@@ -12,7 +12,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Jobs 8 and 9: unit of work B hears of A's saves; save events deferred.
+/// Unit of work B hears of A's saves; save events deferred.
 /// </summary>
 public class NotificationTests : IDisposable
 {

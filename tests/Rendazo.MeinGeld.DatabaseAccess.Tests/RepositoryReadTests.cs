@@ -7,7 +7,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Job 2: reads through a repository, on the rows of the example's schema.
+/// Reads through a repository, on the rows of the example's schema.
 /// </summary>
 public class RepositoryReadTests : IDisposable
 {

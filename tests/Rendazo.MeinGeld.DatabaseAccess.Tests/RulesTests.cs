@@ -11,7 +11,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Rules of the first commit that need no database.
+/// Rules of the library that need no database.
 /// </summary>
 public class RulesTests
 {

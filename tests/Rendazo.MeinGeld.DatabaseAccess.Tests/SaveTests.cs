@@ -14,7 +14,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Jobs 3, 4, 5 and 10: create, delete, save and direct SQL.
+/// Create, delete, save and direct SQL.
 /// </summary>
 public class SaveTests : IDisposable
 {

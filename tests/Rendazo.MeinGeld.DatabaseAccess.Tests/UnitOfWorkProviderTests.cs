@@ -8,7 +8,7 @@ using Xunit;
 namespace Rendazo.MeinGeld.DatabaseAccess.Tests
 {
 /// <summary>
-/// Job 1: named, thread-bound units of work.
+/// Named, thread-bound units of work.
 /// </summary>
 public class UnitOfWorkProviderTests : IDisposable
 {
